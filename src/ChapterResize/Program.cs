@@ -94,12 +94,12 @@ namespace ChapterResize
         public ChapterGroup Group { get { return chapterGroup; } }
 
         /// <summary>
-        /// The file is written next to the executable. Load below resolves its path against the
-        /// working directory, so a relative name can point to two places.
+        /// The file is written where Load below reads it: a relative name is resolved against the
+        /// working directory.
         /// </summary>
         public void Save(string file)
         {
-            using (FileStream stream = new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), FileMode.Create))
+            using (FileStream stream = new FileStream(file, FileMode.Create))
             {
                 XmlSerializer ser = new XmlSerializer(typeof(Parameters));
                 ser.Serialize(stream, this);
@@ -252,6 +252,9 @@ namespace ChapterResize
             writer.WriteStartElement("BitmapPosition");
             writer.WriteString(this.BitmapPosition.X.ToString() + ";" + this.BitmapPosition.Y.ToString());
             writer.WriteEndElement();
+            writer.WriteStartElement("NumberStart");
+            writer.WriteString(this.NumberStart.ToString());
+            writer.WriteEndElement();
             writer.WriteStartElement("ImageSize");
             writer.WriteString(this.ImageSize.Width.ToString() + ";" + this.ImageSize.Height.ToString());
             writer.WriteEndElement();
@@ -392,9 +395,9 @@ namespace ChapterResize
         private void Run()
         {
             int i = 1;
-            int sceneNum = START_SCENE;
+            int sceneNum = config.NumberStart;
             Directory.CreateDirectory(outpath);
-            List<string> files = new List<string>(Directory.GetFiles(folder + "\\"));
+            List<string> files = new List<string>(Directory.GetFiles(folder));
             files.Sort(StringComparer.CurrentCultureIgnoreCase);
             log("files: " + files.Count.ToString());
             Bitmap groupBitmap = null;
@@ -410,8 +413,8 @@ namespace ChapterResize
                 }
                 catch (Exception ex)
                 {//values like 1a
-                    // A name that is not a plain integer falls back to START_SCENE.
-                    sceneNum = START_SCENE;
+                    // A name that is not a plain integer falls back to NumberStart.
+                    sceneNum = config.NumberStart;
                     log(ex.Message);
                     log(ex.StackTrace);
                 }
@@ -419,7 +422,7 @@ namespace ChapterResize
                 DrawFrame(image, sceneNum);
                 if (!config.Group.Use)
                 {
-                    image.Save(outpath + "\\scene_" + Path.GetFileNameWithoutExtension(file) + ".png", ImageFormat.Png);
+                    image.Save(Path.Combine(outpath, "scene_" + Path.GetFileNameWithoutExtension(file) + ".png"), ImageFormat.Png);
                 }
                 else
                 {
@@ -433,7 +436,7 @@ namespace ChapterResize
                     // partial, sheet is saved after the loop.
                     if (indexInGroup == config.Group.Width * config.Group.Height)
                     {
-                        groupBitmap.Save(outpath + "\\group" + groupNum.ToString() + ".png", ImageFormat.Png);
+                        groupBitmap.Save(Path.Combine(outpath, "group" + groupNum.ToString() + ".png"), ImageFormat.Png);
                         groupBitmap = createNewGroupBitmap();
                         groupGraph = Graphics.FromImage(groupBitmap);
                         groupNum++;
@@ -456,7 +459,7 @@ namespace ChapterResize
             }
             if(indexInGroup > 0)
             {
-                groupBitmap.Save(outpath + "\\group" + groupNum.ToString() + ".png", ImageFormat.Png);
+                groupBitmap.Save(Path.Combine(outpath, "group" + groupNum.ToString() + ".png"), ImageFormat.Png);
             }
         }
 
