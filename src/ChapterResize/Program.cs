@@ -419,6 +419,7 @@ namespace ChapterResize
                     log(ex.StackTrace);
                 }
                 Image image = CreateImage(sourceImage, config.ImageSize);
+                sourceImage.Dispose();
                 DrawFrame(image, sceneNum);
                 if (!config.Group.Use)
                 {
@@ -437,6 +438,8 @@ namespace ChapterResize
                     if (indexInGroup == config.Group.Width * config.Group.Height)
                     {
                         groupBitmap.Save(Path.Combine(outpath, "group" + groupNum.ToString() + ".png"), ImageFormat.Png);
+                        groupGraph.Dispose();
+                        groupBitmap.Dispose();
                         groupBitmap = createNewGroupBitmap();
                         groupGraph = Graphics.FromImage(groupBitmap);
                         groupNum++;
@@ -452,6 +455,7 @@ namespace ChapterResize
                     groupGraph.DrawImageUnscaled(image, mod * config.Group.PlaceholderSize.Width, rowDiv * config.Group.PlaceholderSize.Height);
                     indexInGroup++;
                 }
+                image.Dispose();
                 log(i.ToString());
                 Console.WriteLine(i);
                 i++;
@@ -460,6 +464,8 @@ namespace ChapterResize
             if(indexInGroup > 0)
             {
                 groupBitmap.Save(Path.Combine(outpath, "group" + groupNum.ToString() + ".png"), ImageFormat.Png);
+                groupGraph.Dispose();
+                groupBitmap.Dispose();
             }
         }
 
@@ -485,8 +491,12 @@ namespace ChapterResize
                 {
                     // NumberPosition is the center of the text, because DrawStringWithHalo2 shifts
                     // the box left and up by half the measured text size.
-                    GraphicsEx.DrawStringWithHalo2(g, config.HaloRadius, config.NumberBorderColor, sceneNum.ToString(), new SolidBrush(config.NumberColor), config.NumberFont, format, new Rectangle(config.NumberPosition, new Size(100,100)));
+                    using (SolidBrush brush = new SolidBrush(config.NumberColor))
+                    {
+                        GraphicsEx.DrawStringWithHalo2(g, config.HaloRadius, config.NumberBorderColor, sceneNum.ToString(), brush, config.NumberFont, format, new Rectangle(config.NumberPosition, new Size(100,100)));
+                    }
                 }
+                format.Dispose();
             }
         }
         /// <summary>
@@ -541,6 +551,7 @@ namespace ChapterResize
                     colm[0] = cm;
                     ia.SetRemapTable(colm);
                     G.DrawImage(bmp, backRect, backRect.X, backRect.Y, backRect.Width, backRect.Height, GraphicsUnit.Pixel, ia);
+                    ia.Dispose();
                 }
             }
             G.Dispose();

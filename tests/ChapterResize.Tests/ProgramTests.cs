@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -108,6 +109,23 @@ namespace ChapterResize.Tests
             Color[,] five = Pixels(Path.Combine(Output, "scene_5.png"));
             Assert.Equal(five.Cast<Color>().Select(c => c.ToArgb()), Pixels(Path.Combine(Output, "scene_intro.png")).Cast<Color>().Select(c => c.ToArgb()));
             Assert.NotEqual(five.Cast<Color>().Select(c => c.ToArgb()), Pixels(Path.Combine(Output, "scene_1.png")).Cast<Color>().Select(c => c.ToArgb()));
+        }
+
+        [Fact]
+        public void EachSnapshotIsReleasedOnceItIsDrawn()
+        {
+            // Twelve 1920 x 1080 snapshots take about 100 MB once decoded.
+            Picture("shots/1.png", 1920, 1080, Color.Lime);
+            for (int n = 2; n <= 12; n++)
+                File.Copy(Path.Combine(Shots, "1.png"), Path.Combine(Shots, n + ".png"));
+            Process self = Process.GetCurrentProcess();
+            long before = self.WorkingSet64;
+
+            Start(Shots, Settings("<BlackLine>0</BlackLine><UseNumber>false</UseNumber><ImageSize>80;40</ImageSize>"), Output, dir);
+
+            self.Refresh();
+            Assert.Contains("well done", Log);
+            Assert.InRange(self.WorkingSet64 - before, long.MinValue, 50000000);
         }
 
         [Fact]
