@@ -86,10 +86,10 @@ namespace ChapterResize
         private Point bitmapPosition = new Point(0, 0);
         public Point BitmapPosition { get { return bitmapPosition; } set { bitmapPosition = value; } }
         private ChapterGroup chapterGroup = new ChapterGroup();
-        private string musorImage = @"musor.png";
-        public string MusorImage { get { return musorImage; } set { musorImage = value; } }
-        private string ramkaImage = @"ramka.png";
-        public string RamkaImage { get { return ramkaImage; } set { ramkaImage = value; } }
+        private string maskImage = @"musor.png";
+        public string MaskImage { get { return maskImage; } set { maskImage = value; } }
+        private string borderImage = @"ramka.png";
+        public string BorderImage { get { return borderImage; } set { borderImage = value; } }
 
         public ChapterGroup Group { get { return chapterGroup; } }
 
@@ -200,12 +200,12 @@ namespace ChapterResize
             nl = doc.GetElementsByTagName("MaskImage");
             if (nl.Count != 0)
             {
-                this.MusorImage = nl[0].InnerText;
+                this.MaskImage = nl[0].InnerText;
             }
             nl = doc.GetElementsByTagName("BorderImage");
             if (nl.Count != 0)
             {
-                this.RamkaImage = nl[0].InnerText;
+                this.BorderImage = nl[0].InnerText;
             }
             nl = doc.GetElementsByTagName("Group");
             if (nl.Count != 0)
@@ -263,10 +263,10 @@ namespace ChapterResize
             writer.WriteEndElement();            
             WriteFont(this.NumberFont, "NumberFont", writer);
             writer.WriteStartElement("MaskImage");
-            writer.WriteString(this.musorImage);
+            writer.WriteString(this.maskImage);
             writer.WriteEndElement();
             writer.WriteStartElement("BorderImage");
-            writer.WriteString(this.ramkaImage);
+            writer.WriteString(this.borderImage);
             writer.WriteEndElement();
             writer.WriteStartElement("Group");
             writer.WriteAttributeString("Use", this.chapterGroup.Use.ToString());
@@ -481,7 +481,7 @@ namespace ChapterResize
                 g.SmoothingMode = SmoothingMode.HighQuality;
                 g.CompositingQuality = CompositingQuality.HighQuality;
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                using (Bitmap bmp = new Bitmap(config.RamkaImage))
+                using (Bitmap bmp = new Bitmap(config.BorderImage))
                 {
                     g.DrawImage(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
                 }
@@ -539,7 +539,7 @@ namespace ChapterResize
             G.FillRectangle(Brushes.Black, backRect);
             G.DrawImage(source, dest, source_rect, GraphicsUnit.Pixel);
 
-            using (Bitmap bmp = new Bitmap(config.MusorImage))
+            using (Bitmap bmp = new Bitmap(config.MaskImage))
             {
                 using (Graphics g = Graphics.FromImage(bmp))
                 {
