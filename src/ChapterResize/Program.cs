@@ -506,13 +506,13 @@ namespace ChapterResize
         /// </summary>
         private Bitmap CreateImage(Image source, Size size)
         {
-            Bitmap rmmap = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppArgb);
-            Graphics G = Graphics.FromImage(rmmap);
+            Bitmap result = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppArgb);
+            Graphics G = Graphics.FromImage(result);
 
             Rectangle dest;
             Rectangle source_rect = cutBlack(source.Size);
             //scale
-            if (rmmap.Width < source_rect.Width || rmmap.Height < source_rect.Height)
+            if (result.Width < source_rect.Width || result.Height < source_rect.Height)
             {
                 dest = scale(size, source_rect.Size);
             }
@@ -555,8 +555,8 @@ namespace ChapterResize
                 }
             }
             G.Dispose();
-            rmmap.MakeTransparent(Color.Magenta);
-            return rmmap;
+            result.MakeTransparent(Color.Magenta);
+            return result;
         }
         /// <summary>
         /// Strips BlackLine rows from the top and the bottom. If the remaining area is relatively
@@ -566,22 +566,22 @@ namespace ChapterResize
         /// </summary>
         private Rectangle cutBlack(Size size)
         {
-            Rectangle rmmap;
+            Rectangle result;
             //cut black
-            rmmap = new Rectangle(new Point(0, config.BlackLine), new Size(size.Width, size.Height - 2 * config.BlackLine));
+            result = new Rectangle(new Point(0, config.BlackLine), new Size(size.Width, size.Height - 2 * config.BlackLine));
             
             //calculate ratio
             double dest_ratio = (double)config.ImageSize.Height / (double)config.ImageSize.Width;
             //calculate source ratio to keep dest ratio
-            double source_ratio = (double)rmmap.Height / (double)rmmap.Width;
+            double source_ratio = (double)result.Height / (double)result.Width;
             // A source that is relatively taller is not cropped vertically; it gets stretched when
             // it is drawn.
             if (dest_ratio > source_ratio)
             {
-                int width = (int)((source_ratio / dest_ratio) * rmmap.Width);
-                rmmap = new Rectangle((rmmap.Width - width) / 2, rmmap.Y, width, rmmap.Height);
+                int width = (int)((source_ratio / dest_ratio) * result.Width);
+                result = new Rectangle((result.Width - width) / 2, result.Y, width, result.Height);
             }
-            return rmmap;
+            return result;
         }
         private Rectangle scale(Size dest, Size source)
         {
@@ -597,17 +597,15 @@ namespace ChapterResize
         }
         private Rectangle center(Size area, Rectangle rect)
         {
-            Rectangle rmmap = rect;
-
-            if (rmmap.Width < area.Width)
+            if (rect.Width < area.Width)
             {
-                rmmap.X = (area.Width - rmmap.Width) / 2;
+                rect.X = (area.Width - rect.Width) / 2;
             }
-            if (rmmap.Height < area.Height)
+            if (rect.Height < area.Height)
             {
-                rmmap.Y = (area.Height - rmmap.Height) / 2;
+                rect.Y = (area.Height - rect.Height) / 2;
             }
-            return rmmap;
+            return rect;
         }
     }
 }
