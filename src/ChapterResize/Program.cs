@@ -571,9 +571,9 @@ namespace ChapterResize
             result = new Rectangle(new Point(0, config.BlackLine), new Size(size.Width, size.Height - 2 * config.BlackLine));
             
             //calculate ratio
-            double dest_ratio = (double)config.ImageSize.Height / (double)config.ImageSize.Width;
+            double dest_ratio = (double)config.ImageSize.Height / config.ImageSize.Width;
             //calculate source ratio to keep dest ratio
-            double source_ratio = (double)result.Height / (double)result.Width;
+            double source_ratio = (double)result.Height / result.Width;
             // A source that is relatively taller is not cropped vertically; it gets stretched when
             // it is drawn.
             if (dest_ratio > source_ratio)
@@ -585,8 +585,8 @@ namespace ChapterResize
         }
         private Rectangle scale(Size dest, Size source)
         {
-            double hr = (double)dest.Width / (double)source.Width;
-            double vr = (double)dest.Height / (double)source.Height;
+            double hr = (double)dest.Width / source.Width;
+            double vr = (double)dest.Height / source.Height;
             
             // The smaller factor fits the whole source inside dest while keeping its aspect ratio.
             double ratio = Math.Min(hr, vr);
